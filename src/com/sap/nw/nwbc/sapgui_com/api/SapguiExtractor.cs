@@ -1062,6 +1062,43 @@ namespace com.sap.nw.nwbc.sapgui_com.api {
              propertyWithoutIndex == PropertySelectedRowsData || propertyWithoutIndex == PropertySelectedColumnsData || propertyWithoutIndex == PropertySelectedCellsData 
              || propertyWithoutIndex == "Test";
     }
+
+    /// <summary>
+    /// Reads IsOnScreen and the selection data of grid views, table controls and trees. Returns false
+    /// for any other property or control type, so the caller reads the plain property instead.
+    /// </summary>
+    private static bool ReadEnhancedProperty(SapguiComponentInfo compInfo, string propertyName, out ExtractedValue value) {
+      value = null;
+      string indexExpression;
+      var property = ParseProperty(propertyName, out indexExpression);
+      var columnIds = string.IsNullOrEmpty(indexExpression) ? null : ParsePropertyIndex(indexExpression);
+      var grid = compInfo._comp as GuiGridView;
+      var table = compInfo._comp as GuiTableControl;
+      var tree = compInfo._comp as GuiTree;
+
+      DataArray data;
+      if (property == PropertyIsOnScreen) {
+        value = new ExtractedValue(propertyName, ValueTrue);
+        return true;
+      }
+      if (property == PropertySelectedRowsData && grid != null)
+        data = GetSelectedRowsData(grid, columnIds);
+      else if (property == PropertySelectedRowsData && table != null)
+        data = GetSelectedRowsData(table, compInfo, columnIds);
+      else if (property == PropertySelectedRowsData && tree != null)
+        data = GetSelectedRowsData(tree, compInfo, columnIds);
+      else if (property == PropertySelectedColumnsData && grid != null)
+        data = GetSelectedColumnsData(grid, columnIds);
+      else if (property == PropertySelectedColumnsData && table != null)
+        data = GetSelectedColumnsData(table, compInfo, columnIds);
+      else if (property == PropertySelectedCellsData && grid != null)
+        data = GetSelectedCellsData(grid, columnIds);
+      else
+        return false;
+
+      value = new ExtractedValue(propertyName, data);
+      return true;
+    }
     
     /// <summary>
     /// data array property format: [col1[, col2..]]
