@@ -6,6 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text.Json;
 
 namespace Interop.SAPFEWSELib {
 
@@ -134,12 +135,45 @@ namespace Interop.SAPFEWSELib {
       get { return Children.OfType<GuiFrameWindow>().LastOrDefault(); }
     }
 
+    public string ScriptText { get; private set; }
+    public bool ScriptPromptUser { get; private set; }
+    public bool ScriptExecuteAsFunction { get; private set; }
+    public object ScriptParameters { get; private set; }
+
+    /// <summary>
+    /// Runs no script: keeps what it was given and hands the parameters back, as a script that
+    /// returns its input would.
+    /// </summary>
     public object RunGuidedScript(string text, out object executionInfo, bool promptUser, bool executeAsFunction, object parameters) {
-      throw new NotImplementedException();
+      ScriptText = text;
+      ScriptPromptUser = promptUser;
+      ScriptExecuteAsFunction = executeAsFunction;
+      ScriptParameters = parameters;
+      executionInfo = "script of " + text.Length + " characters; promptUser=" + promptUser + "; executeAsFunction=" + executeAsFunction
+                      + "; parameters=" + parameters;
+      return parameters;
     }
 
+    /// <summary>
+    /// The element at rootId and its descendants as JSON, each with those of the properties that
+    /// it has; elements of an excluded type are left out with all below them.
+    /// </summary>
     public string GetObjectTreeCompressed(string rootId, string[] properties, string[] excludedTypes) {
-      throw new NotImplementedException();
+      return JsonSerializer.Serialize(ObjectTree((GuiComponentClass) FindById(rootId, true), properties, excludedTypes));
+    }
+
+    private static Dictionary<string, object> ObjectTree(GuiComponentClass element, string[] properties, string[] excludedTypes) {
+      var node = new Dictionary<string, object>();
+      foreach (var name in properties) {
+        var property = element.GetType().GetProperty(name);
+        if (property != null)
+          node[name] = property.GetValue(element);
+      }
+      var container = element as GuiContainerClass;
+      if (container != null)
+        node["children"] = container.Children.Cast<GuiComponentClass>().Where(c => !excludedTypes.Contains(c.Type))
+                                    .Select(c => ObjectTree(c, properties, excludedTypes)).ToList();
+      return node;
     }
   }
 
