@@ -1076,11 +1076,12 @@ namespace com.sap.nw.nwbc.sapgui_com.api {
       var table = compInfo._comp as GuiTableControl;
       var tree = compInfo._comp as GuiTree;
 
-      DataArray data;
       if (property == PropertyIsOnScreen) {
         value = new ExtractedValue(propertyName, ValueTrue);
         return true;
       }
+
+      DataArray data;
       if (property == PropertySelectedRowsData && grid != null)
         data = GetSelectedRowsData(grid, columnIds);
       else if (property == PropertySelectedRowsData && table != null)
