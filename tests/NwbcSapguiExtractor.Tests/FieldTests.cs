@@ -50,6 +50,8 @@ namespace NwbcSapguiExtractor.Tests {
       string fieldId, propertyName;
       SapguiExtractor.SplitFieldIdAndProperty("lid:wnd[0]/usr/subA.B/txtC.Text", out fieldId, out propertyName);
       Assert.Equal(new[] {"lid:wnd[0]/usr/subA.B/txtC", "Text"}, new[] {fieldId, propertyName});
+      SapguiExtractor.SplitFieldIdAndProperty("lid:wnd[0]/usr/txtC.D.Text", out fieldId, out propertyName);
+      Assert.Equal(new[] {"lid:wnd[0]/usr/txtC.D", "Text"}, new[] {fieldId, propertyName});
       SapguiExtractor.SplitFieldIdAndProperty("lid:wnd[0]/usr/subA.B/txtC", out fieldId, out propertyName);
       Assert.Equal(new[] {"lid:wnd[0]/usr/subA.B/txtC", null}, new[] {fieldId, propertyName});
       SapguiExtractor.SplitFieldIdAndProperty("sid:txtC.IsOnScreen", out fieldId, out propertyName);

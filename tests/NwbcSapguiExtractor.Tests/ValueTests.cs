@@ -18,16 +18,17 @@ namespace NwbcSapguiExtractor.Tests {
     }
 
     [Fact]
-    public void ValuesCompareByDataAndArraysByTheirIndexesInOrder() {
+    public void ValuesCompareByDataAndArraysByTheirIndexesAndValuesInOrder() {
       var array = Array(new DataArrayIndexes("x", 1, "COL"), new DataArrayIndexes("y", 2));
 
       Assert.True(new ExtractedValue("A", "text") == new ExtractedValue("B", "text"));
       Assert.True(new ExtractedValue("A", "text") != new ExtractedValue("A", "other"));
-      Assert.True(new ExtractedValue("A", array) == new ExtractedValue("B", Array(new DataArrayIndexes("v", 1, "COL"), new DataArrayIndexes("w", 2))));
+      Assert.True(new ExtractedValue("A", array) == new ExtractedValue("B", Array(new DataArrayIndexes("x", 1, "COL"), new DataArrayIndexes("y", 2))));
+      Assert.True(new ExtractedValue("A", array) != new ExtractedValue("A", Array(new DataArrayIndexes("x", 1, "COL"), new DataArrayIndexes("changed", 2))));
       Assert.True(new ExtractedValue("A", array) != new ExtractedValue("A", Array(new DataArrayIndexes("y", 2), new DataArrayIndexes("x", 1, "COL"))));
       Assert.True(new ExtractedValue("A", array) != new ExtractedValue("A", Array(new DataArrayIndexes("x", 1, "COL"))));
       Assert.True(new ExtractedValue("A", "text") != new ExtractedValue("A", array));
-      Assert.True(new DataArrayIndexes("x", 1, 2) == new DataArrayIndexes("y", "1", "2"));
+      Assert.True(new DataArrayIndexes("x", 1, 2) == new DataArrayIndexes("x", "1", "2"));
       Assert.True(new DataArrayIndexes("x", 1, 2) != new DataArrayIndexes("x", 1));
       Assert.False(new ExtractedValue("A", "text").Equals(null));
       Assert.False(array.Equals(new[] {new DataArrayIndexes("x", 1, "COL"), new DataArrayIndexes("y", 2)}));

@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security;
+using System.Threading;
 using Interop.SapROTWr;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
@@ -94,8 +95,7 @@ namespace com.sap.nw.nwbc.sapgui_com.api
             // we are called shortly after Sapgui was started. Maybe it is not ready yet. So retry several times.
             int tries = 0;
             object ROTEntry;
-            // Up to 10 ROT lookups are made back to back with no delay in between, so the retry
-            // window is as short as the ten calls themselves.
+            // Up to 10 ROT lookups are made, half a second apart, so the GUI has time to register.
             do
             {
                 // A new wrapper is created on every try; the loop ends as soon as an entry is
@@ -103,6 +103,8 @@ namespace com.sap.nw.nwbc.sapgui_com.api
                 ISapROTWrapper SapROTWrapper = new CSapROTWrapperClass();
                 ROTEntry = SapROTWrapper.GetROTEntry(rotName);
                 tries++;
+                if (ROTEntry == null && tries < 10)
+                    Thread.Sleep(500);
             } while (ROTEntry == null && tries < 10);
 
             if (ROTEntry == null)
@@ -151,13 +153,15 @@ namespace com.sap.nw.nwbc.sapgui_com.api
             // we are called shortly after Sapgui was started. Maybe it is not ready yet. So retry several times.
             int tries = 0;
             object ROTEntry;
-            // Same retry as the secure overload: at most 10 immediate attempts before reporting
-            // that the GUI is not started.
+            // Same retry as the secure overload: at most 10 attempts, half a second apart, before
+            // reporting that the GUI is not started.
             do
             {
                 ISapROTWrapper SapROTWrapper = new CSapROTWrapperClass();
                 ROTEntry = SapROTWrapper.GetROTEntry(rotPrefix);
                 tries++;
+                if (ROTEntry == null && tries < 10)
+                    Thread.Sleep(500);
             } while (ROTEntry == null && tries < 10);
 
             if (ROTEntry == null)
@@ -525,7 +529,7 @@ namespace com.sap.nw.nwbc.sapgui_com.api
             // When there is no separator, posSep is -1 and the whole string is searched, e.g.
             // "sid:txtF.Text" becomes field "sid:txtF" and property "Text".
             string end = combinedFieldId.Substring(posSep + 1);
-            int posPoint = end.IndexOf('.');
+            int posPoint = end.LastIndexOf('.');
 
             if (posPoint < 0)
             {
@@ -534,9 +538,8 @@ namespace com.sap.nw.nwbc.sapgui_com.api
             }
             else
             {
-                // The field ID ends before the last dot of the whole string, while the property
-                // starts after the first dot in the last segment. For "a/b.c.d" this gives field
-                // "a/b.c" and property "c.d".
+                // Both the field ID and the property are split at the last dot. For "a/b.c.d" this
+                // gives field "a/b.c" and property "d".
                 fieldId = combinedFieldId.Substring(0, combinedFieldId.LastIndexOf('.')); // don't use posPoint, because the SAP field id is not necessarily absolute
                 propertyName = end.Substring(posPoint + 1);
             }
@@ -1166,7 +1169,7 @@ NOTE: only 1-dimensional properties with exactly 1 columnIndex are supported by 
             // do NOT use a list with empty strings. Don't use ToArray and then filter these entries out. It confuses Sapgui Add()-method.
             string[] indexes = expression.Split(',');
             foreach (string index in indexes)
-                indexList.Add(index);
+                indexList.Add(index.Trim());
 
             return indexList.ToArray();
         }
@@ -2186,7 +2189,7 @@ NOTE: only 1-dimensional properties with exactly 1 columnIndex are supported by 
 
             /// <summary>
             /// The order of the indexes is row first, then column; equality compares them position
-            /// by position and ignores Value.
+            /// by position and compares Value.
             /// </summary>
             private DataArrayIndexes(string value, string[] indexes)
             {
@@ -2257,7 +2260,7 @@ NOTE: only 1-dimensional properties with exactly 1 columnIndex are supported by 
 
             private bool Equals(DataArrayIndexes other)
             {
-                if (_indexes.Length != other._indexes.Length)
+                if (Value != other.Value || _indexes.Length != other._indexes.Length)
                     return false;
 
                 for (int i = 0; i < _indexes.Length; i++)

@@ -507,15 +507,15 @@ namespace com.sap.nw.nwbc.sapgui_com.api {
         idxSlash = combinedFieldId.LastIndexOf(':');
 
       var restFieldId = combinedFieldId.Substring(idxSlash + 1);
-      var idxLastDot = restFieldId.IndexOf('.');
+      var idxLastDot = restFieldId.LastIndexOf('.');
       if (idxLastDot < 0) {
         fieldId = combinedFieldId;
         propertyName = null;
         return;
       }
 
-      // fieldId keeps everything up to the last dot, while propertyName keeps everything after the
-      // first dot of the tail. For example, "sid:txtA.Text" splits into "sid:txtA" and "Text".
+      // Both parts are split at the last dot. For example, "sid:txtA.Text" splits into "sid:txtA"
+      // and "Text".
       fieldId = combinedFieldId.Substring(0, combinedFieldId.LastIndexOf('.'));
       propertyName = restFieldId.Substring(idxLastDot + 1);
     }
@@ -1106,10 +1106,10 @@ namespace com.sap.nw.nwbc.sapgui_com.api {
     /// </summary>
     private static string[] ParsePropertyIndex(string expression) {
       var list = new List<string>();
-      // Column ids are split on ',' only. Spaces around them are kept as part of the ids.
+      // Column ids are split on ',' and the spaces around them are trimmed.
       var vals = expression.Split(',');
       foreach (var v in vals)
-        list.Add(v);
+        list.Add(v.Trim());
       return list.ToArray();
     }
 
@@ -1808,10 +1808,10 @@ namespace com.sap.nw.nwbc.sapgui_com.api {
       }
 
       /// <summary>
-      /// Equality compares indexes only and ignores Value.
+      /// Equality compares the indexes and Value.
       /// </summary>
       private bool Equals(DataArrayIndexes other) {
-        if (_indexes.Length != other._indexes.Length)
+        if (Value != other.Value || _indexes.Length != other._indexes.Length)
           return false;
         for (int i = 0; i < _indexes.Length; i++)
           if (_indexes[i] != other._indexes[i])
@@ -1865,7 +1865,7 @@ namespace com.sap.nw.nwbc.sapgui_com.api {
       }
 
       /// <summary>
-      /// Arrays are equal when their entries have equal indexes in the same order.
+      /// Arrays are equal when their entries have equal indexes and values in the same order.
       /// </summary>
       private bool Equals(IList<DataArrayIndexes> other) {
         if (Count != other.Count)
