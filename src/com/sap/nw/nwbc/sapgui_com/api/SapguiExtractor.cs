@@ -9,6 +9,7 @@ using System.Linq;
 using System.Reflection;
 using System.Security;
 using System.Runtime.InteropServices;
+using System.Threading;
 using Trace = System.Diagnostics.Trace;
 
 namespace com.sap.nw.nwbc.sapgui_com.api {
@@ -240,12 +241,14 @@ namespace com.sap.nw.nwbc.sapgui_com.api {
 
       var nRetry = 0;
       object objRot;
-      // The ROT entry is looked up up to 10 times with no delay in between. After that,
+      // The ROT entry is looked up up to 10 times, half a second apart. After that,
       // SapguiNotStartedException is raised.
       do {
         ISapROTWrapper sapROTWr = new CSapROTWrapperClass();
         objRot = sapROTWr.GetROTEntry(rotName);
         nRetry++;
+        if (objRot == null && nRetry < 10)
+          Thread.Sleep(500);
       } while (objRot == null && nRetry < 10);
       if (objRot == null)
         throw new SapguiNotStartedException("SAPGUI is not started");
@@ -274,6 +277,8 @@ namespace com.sap.nw.nwbc.sapgui_com.api {
         ISapROTWrapper sapROTWr = new CSapROTWrapperClass();
         objRot = sapROTWr.GetROTEntry(rotPrefix);
         nRetry++;
+        if (objRot == null && nRetry < 10)
+          Thread.Sleep(500);
       } while (objRot == null && nRetry < 10);
       if (objRot == null)
         throw new SapguiNotStartedException("SAPGUI is not started");
