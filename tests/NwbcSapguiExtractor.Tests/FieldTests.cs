@@ -8,7 +8,7 @@ using Xunit;
 namespace NwbcSapguiExtractor.Tests {
 
   /// <summary>
-  /// Jobs 4, 5 and 7: field ids, field values and property lists.
+  /// Field ids, field values and property lists.
   /// </summary>
   public class FieldTests {
     private readonly Host _host = new Host();

@@ -9,7 +9,7 @@ using Xunit;
 namespace NwbcSapguiExtractor.Tests {
 
   /// <summary>
-  /// Jobs 8, 9 and 11: guided scripts, the compressed object tree and the assembly's patch level.
+  /// Guided scripts, the compressed object tree and the assembly's patch level.
   /// </summary>
   public class ScriptTests {
     private readonly Host _host = new Host();

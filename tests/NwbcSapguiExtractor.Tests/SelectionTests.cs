@@ -5,7 +5,7 @@ using Xunit;
 namespace NwbcSapguiExtractor.Tests {
 
   /// <summary>
-  /// Job 6: the selected rows, columns and cells of grid views, table controls and trees.
+  /// The selected rows, columns and cells of grid views, table controls and trees.
   /// </summary>
   public class SelectionTests {
     private readonly Host _host = new Host();

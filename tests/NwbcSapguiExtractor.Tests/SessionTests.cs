@@ -9,7 +9,7 @@ using Xunit;
 namespace NwbcSapguiExtractor.Tests {
 
   /// <summary>
-  /// Jobs 1-3: attach and detach, list the sessions, find the session of a main window.
+  /// Attach and detach, list the sessions, find the session of a main window.
   /// </summary>
   public class SessionTests : IDisposable {
     private const string SecureRotName = "SECURE_ROT_4711";

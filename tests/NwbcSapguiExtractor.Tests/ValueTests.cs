@@ -7,7 +7,7 @@ using ExtractedValue = com.sap.nw.nwbc.sapgui_com.api.SapguiExtractor.ExtractedV
 namespace NwbcSapguiExtractor.Tests {
 
   /// <summary>
-  /// Job 10: comparing, copying and printing extracted values. (Their GetHashCode asserts, so
+  /// Comparing, copying and printing extracted values. (Their GetHashCode asserts, so
   /// equality is checked with == and Equals only.)
   /// </summary>
   public class ValueTests {
