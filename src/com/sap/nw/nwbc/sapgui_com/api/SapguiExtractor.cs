@@ -40,7 +40,7 @@ namespace com.sap.nw.nwbc.sapgui_com.api {
     }
 
     private static GuiApplication _sapguiApp;
-    private const sbyte IsNotBusy = (sbyte) 0;
+    private const sbyte IsNotBusy = 0;
     private enum SapguiTreeItemType {
       TrvTreeStructureHierarchy,
       TrvTreeStructureImage,
@@ -261,7 +261,7 @@ namespace com.sap.nw.nwbc.sapgui_com.api {
         app = typeRot.InvokeMember("GetScriptingEngineSecure", BindingFlags.InvokeMethod, null, objRot,
                                    new object[] {oneTimeKey.AsString()});
       } catch (TargetInvocationException ex) {
-        if ((ex.InnerException as UnauthorizedAccessException) != null) {
+        if (ex.InnerException is UnauthorizedAccessException) {
           throw new SapguiSettingsException("Please update SAPGUI.");
         }
         throw new SapguiExtractorException(ex.InnerException.Message);
@@ -288,7 +288,7 @@ namespace com.sap.nw.nwbc.sapgui_com.api {
       try {
         app = typeRot.InvokeMember("GetScriptingEngine", BindingFlags.InvokeMethod, null, objRot, new object[] { });
       } catch (TargetInvocationException ex) {
-        if ((ex.InnerException as UnauthorizedAccessException) != null) {
+        if (ex.InnerException is UnauthorizedAccessException) {
           throw new SapguiSettingsException("In SAPGUI options dialog under scripting settings, please switch off notification when a script attaches to SAPGUI"
                                        + " or do NOT press CANCEL in the warning dialog.");
         }
@@ -365,8 +365,7 @@ namespace com.sap.nw.nwbc.sapgui_com.api {
     /// all existing sessions. However this seems to be necessary to detect updated window
     /// handles when navigating inside a transaction.</remarks>
     public static object FindSession(IntPtr hWndMainFrame) {
-      var res = FindSessionEx(_sapguiApp, hWndMainFrame);
-      return res;
+      return FindSessionEx(_sapguiApp, hWndMainFrame);
     }
 
     public static GuiSession FindSessionEx(GuiApplication sapguiApp, IntPtr hWndMainFrame) {
@@ -607,8 +606,7 @@ namespace com.sap.nw.nwbc.sapgui_com.api {
         var session = oSession as GuiSession;
         Log<Ambits.SapGui>.Verbose("SapGuiExtractor.RunGuidedScript: text=" + text + "; executeAsFunction=" + bExecuteAsFunction
                          + "; bPromptUser=" + bPromptUser + "; parameters=" + (parameters != null ? parameters.ToString() : null));
-        var ret = session.RunGuidedScript(text, out executionInfo, bPromptUser, bExecuteAsFunction, parameters);
-        return ret;
+        return session.RunGuidedScript(text, out executionInfo, bPromptUser, bExecuteAsFunction, parameters);
       } catch (Exception ex) {
         Log.LogException(ex, "Failed to RunGuidedScript");
         throw;
