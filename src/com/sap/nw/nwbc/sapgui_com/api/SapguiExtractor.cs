@@ -400,9 +400,9 @@ namespace com.sap.nw.nwbc.sapgui_com.api {
             for (var k = 0; k < session.Children.Count; k++) {
               var win = (GuiFrameWindow) session.Children.ElementAt(k);
               if (win as GuiMainWindow == null) continue;
-              var win1 = win as GuiMainWindow;
+              var mainWindow = win as GuiMainWindow;
               // Handle is compared as a 32-bit value, so the IntPtr is truncated with ToInt32.
-              if (win1.Handle == hWndMainFrame.ToInt32())
+              if (mainWindow.Handle == hWndMainFrame.ToInt32())
                 return session;
             }
           }
@@ -418,8 +418,8 @@ namespace com.sap.nw.nwbc.sapgui_com.api {
             for (var k = 0; k < session.Children.Count; k++) {
               var win = (GuiFrameWindow)session.Children.ElementAt(k);
               if (win as GuiMainWindow == null) continue;
-              var win1 = win as GuiMainWindow;
-              if (win1.Handle == hWndMainFrame.ToInt32())
+              var mainWindow = win as GuiMainWindow;
+              if (mainWindow.Handle == hWndMainFrame.ToInt32())
                 return session;
             }
           }
@@ -930,21 +930,21 @@ namespace com.sap.nw.nwbc.sapgui_com.api {
 
     private static ExtractedValue ReadProperty(SapguiComponentInfo compInfo, string propertyName) {
       var comp = compInfo._comp;
-      string isOnScreenPropName;
+      string indexExpression;
 
       // A null or empty property name means the component's default property, such as Text for
       // fields or Key for combo boxes.
       if (string.IsNullOrEmpty(propertyName) || propertyName == SapguiExtractor.PropertyData.EmptyProperty) {
-        string loggedPropertyName;
-        var defaultVal = ReadDefaultProperty(comp, out loggedPropertyName);
+        string defaultPropertyName;
+        var defaultVal = ReadDefaultProperty(comp, out defaultPropertyName);
         return new ExtractedValue(propertyName, defaultVal );
       }
 
-      string isOnScreenPropNameWithIndex;
+      string propertyWithoutIndex;
       ExtractedValue res;
       // Enhanced properties are tried first. If ReadEnhancedProperty returns false, the name falls
       // through to the reflection read below.
-      if (IsEnhancedProperty(propertyName, out isOnScreenPropNameWithIndex, out isOnScreenPropName))
+      if (IsEnhancedProperty(propertyName, out propertyWithoutIndex, out indexExpression))
         if (ReadEnhancedProperty(compInfo, propertyName, out res))
           return res;
 
@@ -1270,15 +1270,15 @@ namespace com.sap.nw.nwbc.sapgui_com.api {
             continue;
           // Each cell string has the form "row,columnId". For example, "4,CARRID" gives row 4 and
           // column CARRID.
-          var val = cell.Split(',');
-          var row = int.Parse(val[0]);
-          var colId = val[1];
+          var rowAndColumn = cell.Split(',');
+          var row = int.Parse(rowAndColumn[0]);
+          var colId = rowAndColumn[1];
           if (indexes.Count == 0 || indexes.Contains(colId)) {
             try {
-              var val3 = grid.GetCellValue(row, colId);
+              var cellValue = grid.GetCellValue(row, colId);
               arr.Add(onlyOneCol
-                        ? new DataArrayIndexes(val3, row)
-                        : new DataArrayIndexes(val3, row, colId));
+                        ? new DataArrayIndexes(cellValue, row)
+                        : new DataArrayIndexes(cellValue, row, colId));
             } catch (Exception ex) {
               Log.Debug("GetCellValue(",row, ",", colId, ") failed: ",ex);
             }
@@ -1457,8 +1457,8 @@ namespace com.sap.nw.nwbc.sapgui_com.api {
               }
             }
           }
-          string useless;
-          var value = ReadDefaultProperty(comp, out useless);
+          string pname;
+          var value = ReadDefaultProperty(comp, out pname);
           arr.Add(onlyOneCol
                         ? new DataArrayIndexes(value, i)
                         : new DataArrayIndexes(value, i, kv.Key));
