@@ -1013,8 +1013,7 @@ namespace com.sap.nw.nwbc.sapgui_com.api
             {
                 Type sapType = comp.GetType();
 
-                object o;
-                o = sapType.InvokeMember(
+                object o = sapType.InvokeMember(
                     name: propertyName,
                     invokeAttr: BindingFlags.GetProperty,
                     binder: null, target: comp, args: new object[0]);
