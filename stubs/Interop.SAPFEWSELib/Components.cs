@@ -219,28 +219,8 @@ namespace Interop.SAPFEWSELib {
     public GuiCTextFieldClass(string name, string text) : base("GuiCTextField", "ctxt" + name, name, text) {}
   }
 
-  public class GuiLabelClass : GuiTextComponentClass, GuiLabel {
-    public GuiLabelClass(string name, string text) : base("GuiLabel", "lbl" + name, name, text) {}
-  }
-
   public class GuiButtonClass : GuiTextComponentClass, GuiButton {
     public GuiButtonClass(string name, string text) : base("GuiButton", "btn" + name, name, text) {}
-  }
-
-  public class GuiTabClass : GuiTextComponentClass, GuiTab {
-    public GuiTabClass(string name, string text) : base("GuiTab", "tabp" + name, name, text) {}
-  }
-
-  public class GuiBoxClass : GuiTextComponentClass, GuiBox {
-    public GuiBoxClass(string name, string text) : base("GuiBox", "box" + name, name, text) {}
-  }
-
-  public class GuiTitlebarClass : GuiTextComponentClass, GuiTitlebar {
-    public GuiTitlebarClass(string text) : base("GuiTitlebar", "titl", "titl", text) {}
-  }
-
-  public class GuiStatusPaneClass : GuiTextComponentClass, GuiStatusPane {
-    public GuiStatusPaneClass(string name, string text) : base("GuiStatusPane", "pane" + name, name, text) {}
   }
 
   public class GuiComboBoxClass : GuiComponentClass, GuiComboBox {
@@ -253,14 +233,6 @@ namespace Interop.SAPFEWSELib {
 
   public class GuiCheckBoxClass : GuiComponentClass, GuiCheckBox {
     public GuiCheckBoxClass(string name, bool selected) : base("GuiCheckBox", "chk" + name, name) {
-      Selected = selected;
-    }
-
-    public bool Selected { get; set; }
-  }
-
-  public class GuiRadioButtonClass : GuiComponentClass, GuiRadioButton {
-    public GuiRadioButtonClass(string name, bool selected) : base("GuiRadioButton", "rad" + name, name) {
       Selected = selected;
     }
 
